@@ -1,0 +1,70 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Documents;
+using System.Windows.Threading;
+
+namespace IxnoLin.App;
+
+public partial class AboutWindow : Window
+{
+    /// <summary>Contact handle; copied to the clipboard on click.</summary>
+    private const string Discord = "@gifmaker_contact";
+
+    /// <summary>TRC-20 address for the donation (USDT).</summary>
+    private const string UsdtTrc20 = "TExampleWalletAddr0000000000000000";
+
+    /// <summary>
+    /// Needs an address of at least six characters, or the range slices throw.
+    /// </summary>
+    private static string UsdtShort => UsdtTrc20[..6] + "…" + UsdtTrc20[^6..] + "  ⧉";
+
+    public AboutWindow()
+    {
+        InitializeComponent();
+        txtVersion.Text = Loc.F("Version", typeof(App).Assembly.GetName().Version?.ToString(3) ?? "1.0.0");
+        runUsdt.Text = UsdtShort;
+        lnkUsdt.ToolTip = UsdtTrc20 + "\n" + Loc.T("UsdtTip");
+    }
+
+    /// <summary>Shows/hides the QR code.</summary>
+    private void Qr_Click(object sender, RoutedEventArgs e)
+    {
+        var show = panelQr.Visibility != Visibility.Visible;
+        panelQr.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        runQr.Text = show ? Loc.T("QrHide") : "QR";
+    }
+
+    /// <summary>Copies the address and shows confirmation inside the button itself.</summary>
+    private void Usdt_Click(object sender, RoutedEventArgs e)
+    {
+        // If the clipboard cannot be set, return before the label claims the copy.
+        try { Clipboard.SetText(UsdtTrc20); } catch { return; }
+        runUsdt.Text = UsdtShort + "  ✓ " + Loc.T("Copied");
+        // Every click starts its own timer, so an earlier one can restore the label while a later
+        // confirmation is still due.
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+        timer.Tick += (_, _) => { runUsdt.Text = UsdtShort; timer.Stop(); };
+        timer.Start();
+    }
+
+    private void Link_Click(object sender, RoutedEventArgs e)
+    {
+        var uri = ((Hyperlink)sender).NavigateUri;
+        // UseShellExecute hands the URI to the system's default handler; a failure to launch is
+        // ignored.
+        try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
+        catch { }
+    }
+
+    /// <summary>Copies Discord and shows confirmation inside the link itself.</summary>
+    private void Discord_Click(object sender, RoutedEventArgs e)
+    {
+        try { Clipboard.SetText(Discord); } catch { return; }
+        runDiscord.Text = Discord + "  ✓ " + Loc.T("Copied");
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+        timer.Tick += (_, _) => { runDiscord.Text = Discord; timer.Stop(); };
+        timer.Start();
+    }
+
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
+}
