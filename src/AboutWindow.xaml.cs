@@ -18,12 +18,18 @@ public partial class AboutWindow : Window
     /// </summary>
     private static string UsdtShort => UsdtTrc20[..6] + "…" + UsdtTrc20[^6..] + "  ⧉";
 
+    /// <summary>One timer per label puts its text back; each click restarts it.</summary>
+    private readonly DispatcherTimer _usdtTimer = new() { Interval = TimeSpan.FromSeconds(1.5) };
+    private readonly DispatcherTimer _discordTimer = new() { Interval = TimeSpan.FromSeconds(1.5) };
+
     public AboutWindow()
     {
         InitializeComponent();
         txtVersion.Text = Loc.F("Version", typeof(App).Assembly.GetName().Version?.ToString(3) ?? "1.0.0");
         runUsdt.Text = UsdtShort;
         lnkUsdt.ToolTip = UsdtTrc20 + "\n" + Loc.T("UsdtTip");
+        _usdtTimer.Tick += (_, _) => { runUsdt.Text = UsdtShort; _usdtTimer.Stop(); };
+        _discordTimer.Tick += (_, _) => { runDiscord.Text = Discord; _discordTimer.Stop(); };
     }
 
     /// <summary>Shows/hides the QR code.</summary>
@@ -40,11 +46,8 @@ public partial class AboutWindow : Window
         // If the clipboard cannot be set, return before the label claims the copy.
         try { Clipboard.SetText(UsdtTrc20); } catch { return; }
         runUsdt.Text = UsdtShort + "  ✓ " + Loc.T("Copied");
-        // Every click starts its own timer, so an earlier one can restore the label while a later
-        // confirmation is still due.
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
-        timer.Tick += (_, _) => { runUsdt.Text = UsdtShort; timer.Stop(); };
-        timer.Start();
+        _usdtTimer.Stop();
+        _usdtTimer.Start();
     }
 
     private void Link_Click(object sender, RoutedEventArgs e)
@@ -61,9 +64,8 @@ public partial class AboutWindow : Window
     {
         try { Clipboard.SetText(Discord); } catch { return; }
         runDiscord.Text = Discord + "  ✓ " + Loc.T("Copied");
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
-        timer.Tick += (_, _) => { runDiscord.Text = Discord; timer.Stop(); };
-        timer.Start();
+        _discordTimer.Stop();
+        _discordTimer.Start();
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
