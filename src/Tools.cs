@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace IxnoLin.App;
 
@@ -77,6 +79,46 @@ public static class Tools
         if (p.ExitCode != 0)
             throw new Exception(lastError != "" ? lastError : $"{Path.GetFileName(exe)}: exit code {p.ExitCode}");
         return output.ToString();
+    }
+
+    /// <summary>
+    /// Downloads a link with yt-dlp (best video up to 1080p) into a new folder under the temp
+    /// folder and returns the file's path; progress gets 0..1.
+    /// </summary>
+    public static async Task<string> Download(string url, Action<double>? progress, CancellationToken ct)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "IxnoLin", Guid.NewGuid().ToString("N"));
+        await Run(FindYtDlp() ?? "yt-dlp", new[]
+        {
+            "--no-playlist", "--newline", "-f", "bv*[height<=?1080]/b", "-P", dir, "-o", "%(id)s.%(ext)s", url,
+        }, line =>
+        {
+            var m = Regex.Match(line, @"^\[download\]\s+([\d.]+)%");
+            if (m.Success) progress?.Invoke(double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) / 100);
+        }, ct);
+        return Directory.GetFiles(dir).Single();
+    }
+
+    /// <summary>Size, length and frame rate of the first video stream; null when there is none.</summary>
+    public static async Task<VideoInfo?> Probe(string file, CancellationToken ct)
+    {
+        var json = await Run(Find("ffprobe"), new[]
+        {
+            "-v", "error", "-select_streams", "v:0", "-of", "json",
+            "-show_entries", "stream=width,height,avg_frame_rate,r_frame_rate:format=duration", file,
+        }, null, ct);
+        using var doc = JsonDocument.Parse(json);
+        var root = doc.RootElement;
+        var streams = root.GetProperty("streams");
+        if (streams.GetArrayLength() == 0) return null;
+        var s = streams[0];
+        double Rate(string name) =>
+            s.GetProperty(name).GetString()?.Split('/') is [var n, var d] && double.TryParse(n, CultureInfo.InvariantCulture, out var a)
+            && double.TryParse(d, CultureInfo.InvariantCulture, out var b) && b > 0 ? a / b : 0;
+        var fps = Rate("avg_frame_rate") is > 0 and var avg ? avg : Rate("r_frame_rate");
+        var duration = root.GetProperty("format").TryGetProperty("duration", out var du)
+            ? double.Parse(du.GetString()!, CultureInfo.InvariantCulture) : 0;
+        return new VideoInfo(s.GetProperty("width").GetInt32(), s.GetProperty("height").GetInt32(), duration, fps);
     }
 
     /// <summary>m:ss.fff, e.g. 0:01.250.</summary>
