@@ -121,6 +121,79 @@ public static class Tools
         return new VideoInfo(s.GetProperty("width").GetInt32(), s.GetProperty("height").GetInt32(), duration, fps);
     }
 
+    /// <summary>
+    /// The clip from the Start and End boxes: seconds or m:ss, milliseconds allowed (1.5, 0:01.250);
+    /// an empty start is 0, an empty end the video's end. Null (BadTime) for anything else, an end
+    /// not after the start or a start past the video's end.
+    /// </summary>
+    public static (double Start, double End)? Clip(string start, string end, double duration)
+    {
+        double? Parse(string text, double empty)
+        {
+            var parts = text.Trim().Split(':');
+            if (parts is [""]) return empty;
+            if (parts.Length > 2 || !double.TryParse(parts[^1], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var sec))
+                return null;
+            if (parts.Length == 1) return sec;
+            return int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out var min) && sec < 60 ? min * 60 + sec : null;
+        }
+        if (Parse(start, 0) is not { } a || Parse(end, duration) is not { } b || b <= a || a >= duration) return null;
+        return (a, Math.Min(b, duration));
+    }
+
+    /// <summary>
+    /// The output size: the crop (or the whole frame), then the width with the height in proportion,
+    /// both even and never wider than the source; width 0 keeps the source width.
+    /// </summary>
+    public static (int W, int H) OutSize(VideoInfo info, CropRect? crop, int width)
+    {
+        var (w, h) = crop is { } c ? (c.W, c.H) : (info.Width, info.Height);
+        var outW = width > 0 && width < w ? width : w;
+        return (Even(outW), Even((double)h * outW / w));
+    }
+
+    /// <summary>
+    /// Makes a GIF (palettegen/paletteuse) or, for a .webp output, an animated WebP of the clip
+    /// start..end: crop, fps (0 = the source rate, at most 15) and the size of OutSize. Progress gets
+    /// 0..1; on a failure or cancel the partial file is deleted.
+    /// </summary>
+    public static async Task Convert(string video, string output, VideoInfo info, double start, double end,
+        CropRect? crop, int width, int fps, string quality, bool loop, Action<double>? progress, CancellationToken ct)
+    {
+        var (w, h) = OutSize(info, crop, width);
+        var rate = fps > 0 ? fps : info.Fps is > 0 and < 15 ? info.Fps : 15;
+        var filter = (crop is { } c ? $"crop={c.W}:{c.H}:{c.X}:{c.Y}," : "") + $"fps={Inv(rate)},scale={w}:{h}:flags=lanczos";
+        var q = Math.Max(0, Array.IndexOf(new[] { "low", "mid", "high", "max" }, quality));
+        var args = new List<string>
+        {
+            "-y", "-v", "error", "-nostats", "-progress", "pipe:1",
+            "-ss", Inv(start), "-t", Inv(end - start), "-i", video, "-an",
+        };
+        if (output.EndsWith(".webp", StringComparison.OrdinalIgnoreCase))
+            args.AddRange(new[] { "-vf", filter, "-c:v", "libwebp_anim", "-q:v", new[] { "40", "60", "80", "95" }[q], "-loop", loop ? "0" : "1" });
+        else
+            args.AddRange(new[]
+            {
+                "-filter_complex", $"{filter},split[a][b];[a]palettegen=max_colors={new[] { 64, 128, 256, 256 }[q]}[p];"
+                    + $"[b][p]paletteuse=dither={new[] { "bayer:bayer_scale=5", "bayer:bayer_scale=3", "sierra2_4a", "floyd_steinberg" }[q]}",
+                "-loop", loop ? "0" : "-1",
+            });
+        args.Add(output);
+        try
+        {
+            await Run(Find("ffmpeg"), args, line =>
+            {
+                if (line.StartsWith("out_time_us=") && long.TryParse(line[12..], out var us))
+                    progress?.Invoke(Math.Min(1, us / 1e6 / (end - start)));
+            }, ct);
+        }
+        catch
+        {
+            try { File.Delete(output); } catch { }
+            throw;
+        }
+    }
+
     /// <summary>m:ss.fff, e.g. 0:01.250.</summary>
     public static string FormatTime(double seconds)
     {

@@ -9,7 +9,7 @@ public class LoadTests
     [Fact]
     public async Task Probe_ReadsSizeLengthAndRate()
     {
-        var info = await Tools.Probe(await Media.Clip("probe.mp4"), default);
+        var info = await Tools.Probe(await Media.Clip.Value, default);
         Assert.Equal(new VideoInfo(320, 240, 4, 25), info);
     }
 
@@ -23,7 +23,7 @@ public class LoadTests
     [Fact]
     public async Task Download_FetchesALinkThatProbeReads()
     {
-        var bytes = await File.ReadAllBytesAsync(await Media.Clip("served.mp4"));
+        var bytes = await File.ReadAllBytesAsync(await Media.Clip.Value);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;

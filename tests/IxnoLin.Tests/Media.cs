@@ -14,7 +14,7 @@ static class Media
         return file;
     }
 
-    /// <summary>A 320×240 clip of 4 s at 25 fps.</summary>
-    public static Task<string> Clip(string name = "clip.mp4") =>
-        Make(name, "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25", "-t", "4", "-pix_fmt", "yuv420p");
+    /// <summary>A 320×240 clip of 4 s at 25 fps, made once and only read.</summary>
+    public static readonly Lazy<Task<string>> Clip = new(() =>
+        Make("clip.mp4", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25", "-t", "4", "-pix_fmt", "yuv420p"));
 }
