@@ -8,8 +8,8 @@ public class ConvertTests
     static readonly VideoInfo Source = new(320, 240, 4, 25);
 
     static Task Convert(string output, CropRect? crop, int width, bool loop, Action<double>? progress = null,
-        CancellationToken ct = default) =>
-        Media.Clip.Value.ContinueWith(clip => Tools.Convert(clip.Result, output, Source, 1, 3, crop, width, 0, "mid", loop, progress, ct)).Unwrap();
+        CancellationToken ct = default, string quality = "mid") =>
+        Media.Clip.Value.ContinueWith(clip => Tools.Convert(clip.Result, output, Source, 1, 3, crop, width, 0, quality, loop, progress, ct)).Unwrap();
 
     static int Int24(byte[] d, int at) => d[at] | d[at + 1] << 8 | d[at + 2] << 16;
 
@@ -66,6 +66,18 @@ public class ConvertTests
             var bytes = await File.ReadAllBytesAsync(webp);
             var anim = bytes.AsSpan().IndexOf("ANIM"u8);
             Assert.Equal(loop ? 0 : 1, BitConverter.ToUInt16(bytes, anim + 12));
+        }
+    }
+
+    [Fact]
+    public async Task Quality_StepsChangeTheEncoding()
+    {
+        foreach (var ext in new[] { "gif", "webp" })
+        {
+            var files = new[] { "low", "mid", "high", "max" }.Select(q => Path.Combine(Media.Dir, $"{q}.{ext}")).ToArray();
+            foreach (var file in files) await Convert(file, null, 160, true, quality: Path.GetFileNameWithoutExtension(file));
+            var lengths = files.Select(f => new FileInfo(f).Length).ToArray();
+            Assert.Equal(4, lengths.Distinct().Count());
         }
     }
 
