@@ -31,7 +31,7 @@ public partial class CropWindow : Window
     private Drag _drag = Drag.None;
     private enum Drag { None, Move, Resize }
 
-    /// <summary>The result in SOURCE video px — what --crop= takes.</summary>
+    /// <summary>The result in SOURCE video px — what ffmpeg's crop filter takes.</summary>
     public CropRect Result { get; private set; }
     public string ResultKey { get; private set; } = "custom";
 

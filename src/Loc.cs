@@ -19,7 +19,7 @@ public sealed class Loc : INotifyPropertyChanged
     // Ключ -> (русский, английский)
     static readonly Dictionary<string, (string ru, string en)> Strings = new()
     {
-                // === Общее ===
+        // === Общее ===
         ["About"] = ("О программе", "About"),
         ["Minimize"] = ("Свернуть", "Minimize"),
         ["Close"] = ("Закрыть", "Close"),
@@ -150,14 +150,14 @@ public sealed class Loc : INotifyPropertyChanged
         ["QrHide"] = ("скрыть QR", "hide QR"),
         ["UsdtTip"] = ("Нажмите, чтобы скопировать адрес. Только USDT в сети TRON (TRC20)!",
                        "Click to copy the address. USDT on the TRON network (TRC20) only!"),
-        ["Free_"] = ("Программа распространяется бесплатно", "This program is free"),
+        ["Free"] = ("Программа распространяется бесплатно", "This program is free"),
         ["Licenses"] = ("Использует FFmpeg и yt-dlp (скачиваются отдельно).",
                         "Uses FFmpeg and yt-dlp (downloaded separately)."),
 
-        ["Copied"]=("Скопировано","Copied"),
-};
+        ["Copied"] = ("Скопировано", "Copied"),
+    };
 
-    /// <summary>Текущий язный ключ</summary>
+    /// <summary>Текущий язык</summary>
     string _lang = "ru";
     /// <summary>
     /// Only "ru" or "en" is ever stored here, and Russian is the starting language.
