@@ -27,6 +27,7 @@ public partial class AboutWindow : Window
         InitializeComponent();
         txtVersion.Text = Loc.F("Version", typeof(App).Assembly.GetName().Version?.ToString(3) ?? "1.0.0");
         runUsdt.Text = UsdtShort;
+        runDiscord.Text = Discord;
         lnkUsdt.ToolTip = UsdtTrc20 + "\n" + Loc.T("UsdtTip");
         _usdtTimer.Tick += (_, _) => { runUsdt.Text = UsdtShort; _usdtTimer.Stop(); };
         _discordTimer.Tick += (_, _) => { runDiscord.Text = Discord; _discordTimer.Stop(); };
