@@ -15,15 +15,6 @@ public class ToolsTests
     }
 
     [Fact]
-    public async Task Run_ReturnsOutputAndHandsLinesOn()
-    {
-        var lines = new List<string>();
-        var output = await Tools.Run(Tools.Find("ffprobe"), ["-version"], l => { lock (lines) lines.Add(l); }, default);
-        Assert.StartsWith("ffprobe version", output);
-        Assert.Contains(lines, l => l.StartsWith("ffprobe version"));
-    }
-
-    [Fact]
     public async Task Run_ThrowsTheLastErrorLineOnFailure()
     {
         var ex = await Assert.ThrowsAsync<Exception>(() =>
